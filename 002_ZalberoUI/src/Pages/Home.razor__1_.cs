@@ -481,7 +481,7 @@ public class Home : ComponentBase
         builder.AddAttribute(231, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleMute));
         builder.AddAttribute(232, "title", "Mute");
         builder.OpenElement(233, "i");
-        builder.AddAttribute(234, "class", "bi bi-microphone" + (callService.IsMuted ? "-slash" : ""));
+        builder.AddAttribute(234, "class", "bi bi-mic" + (callService.IsMuted ? "-mute" : ""));
         builder.CloseElement();
         builder.CloseElement();
 
@@ -1121,11 +1121,13 @@ public class Home : ComponentBase
                 // its placeholder.
                 if (selectedChannel?.Id == channel.Id)
                 {
-                    selectedChannel = null;
+                    // LeaveCall leaves the selected channel's call, so the selection is cleared
+                    // only after it.
                     if (isInCall)
                     {
                         await LeaveCall();
                     }
+                    selectedChannel = null;
                 }
                 await InvokeAsync(StateHasChanged);
             }

@@ -14,7 +14,7 @@ namespace Zalbero.UI.Pages;
 /// selected channel and, during a call, the call panel.
 /// </summary>
 [Route("/app")]
-public class Home : ComponentBase
+public class Home : ComponentBase, IDisposable
 {
     [Inject] private ILocalChatStorage LocalStorage { get; set; } = null!;
     [Inject] private IJSRuntime JS { get; set; } = null!;

@@ -100,7 +100,8 @@ public class CallService : ICallService, IAsyncDisposable
 
     public async Task ToggleDeafenAsync()
     {
-        await Task.CompletedTask;
+        // The script silences the remote audio and restores it on the next call.
+        await _jsRuntime.InvokeVoidAsync("livekit.toggleDeafen");
     }
 
     public async Task ToggleVideoAsync()

@@ -1,0 +1,61 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Zalbero.UI.Components;
+using Zalbero.UI.Pages;
+using Downloads = Zalbero.UI.Pages.Downloads;
+
+namespace Zalbero.Tests;
+
+public class PageTests : BunitContext
+{
+    [Fact]
+    public void Landing_links_to_the_app_and_shows_the_download_cards()
+    {
+        var cut = Render<Landing>();
+
+        Assert.Contains("Welcome to", cut.Find("h1").TextContent);
+        Assert.All(cut.FindAll("a.btn-primary"), a => Assert.Equal("/app", a.GetAttribute("href")));
+        Assert.Equal(["Linux", "Windows", "Android"], cut.FindAll(".download-card h3").Select(h => h.TextContent));
+    }
+
+    [Fact]
+    public void Each_download_control_writes_its_line_to_the_console()
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            foreach (var page in new[] { typeof(Downloads.Windows), typeof(Downloads.Linux), typeof(Downloads.Android) })
+            {
+                var cut = Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+                foreach (var control in cut.FindAll(".download-option button, .download-option a"))
+                    control.Click();
+            }
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        Assert.Equal(
+        [
+            "Downloading Windows installer...", "Downloading portable ZIP...", "Opening Microsoft Store...",
+            "Copied winget command to clipboard",
+            "Downloading .deb package...", "Downloading .rpm package...", "Downloading AppImage...",
+            "Copied flatpak install command to clipboard",
+            "Opening Google Play Store...", "Downloading APK...", "Opening Amazon Appstore...", "Opening GitHub Releases..."
+        ], output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    [Fact]
+    public void An_unknown_address_shows_the_alert_inside_the_layout()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.GetRequiredService<NavigationManager>().NavigateTo("/nowhere");
+
+        var cut = Render<Routes>();
+
+        Assert.Equal("Sorry, there's nothing at this address.", cut.Find("div.app-layout > p[role=alert]").TextContent);
+    }
+}

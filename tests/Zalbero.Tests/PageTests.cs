@@ -1,6 +1,4 @@
-using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
-using Zalbero.UI.Components;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Zalbero.UI.Pages;
 using Downloads = Zalbero.UI.Pages.Downloads;
 
@@ -49,13 +47,14 @@ public class PageTests : BunitContext
     }
 
     [Fact]
-    public void An_unknown_address_shows_the_alert_inside_the_layout()
+    public async Task The_program_answers_an_unknown_address_with_404_and_the_alert_inside_the_layout()
     {
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.GetRequiredService<NavigationManager>().NavigateTo("/nowhere");
+        await using var factory = new WebApplicationFactory<Program>();
 
-        var cut = Render<Routes>();
+        var response = await factory.CreateClient().GetAsync("/nowhere");
 
-        Assert.Equal("Sorry, there's nothing at this address.", cut.Find("div.app-layout > p[role=alert]").TextContent);
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, response.StatusCode);
+        Assert.Contains("<div class=\"app-layout\"><p role=\"alert\">Sorry, there's nothing at this address.</p></div>",
+            await response.Content.ReadAsStringAsync());
     }
 }

@@ -13,8 +13,6 @@ namespace Zalbero.Tests;
 /// </summary>
 public class CallTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
     private static void AnswerConnect(BunitContext ctx, LiveKitConnectResult result)
     {
         ctx.JSInterop.SetupVoid("livekit.setDotNetHelper", _ => true).SetVoidResult();
@@ -30,7 +28,7 @@ public class CallTests
     private static async Task<(IRenderedComponent<Home> Home, CallService Calls)> JoinGamingAsync(BunitContext ctx)
     {
         var cut = ctx.Render<Home>();
-        cut.WaitForElement(".channel-item", Wait);
+        cut.WaitForElement(".channel-item", TestHosts.Wait);
         await cut.FindAll(".channel-item").Single(c => c.TextContent.Contains("Gaming")).ClickAsync(new());
         return (cut, (CallService)ctx.Services.GetRequiredService<ICallService>());
     }
@@ -58,12 +56,12 @@ public class CallTests
 
         await cut.InvokeAsync(() => calls.OnParticipantConnected("bob", "bob", false));
         await cut.InvokeAsync(() => calls.OnParticipantMuted("bob", "audio"));
-        cut.WaitForAssertion(() => Assert.Equal(["bi bi-mic", "bi bi-mic-mute"], MicIcons(cut)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(["bi bi-mic", "bi bi-mic-mute"], MicIcons(cut)), TestHosts.Wait);
         await cut.InvokeAsync(() => calls.OnParticipantUnmuted("bob", "audio"));
         await cut.InvokeAsync(() => calls.OnActiveSpeakersChanged(["bob"]));
-        cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".participant-item.speaking")), Wait);
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".participant-item.speaking")), TestHosts.Wait);
         await cut.InvokeAsync(() => calls.OnParticipantDisconnected("bob"));
-        cut.WaitForAssertion(() => Assert.Equal(["bi bi-mic"], MicIcons(cut)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(["bi bi-mic"], MicIcons(cut)), TestHosts.Wait);
     }
 
     [Fact]

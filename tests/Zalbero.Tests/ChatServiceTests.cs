@@ -2,21 +2,18 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Zalbero.Shared.Models;
-using Zalbero.UI.Services;
 using ZalberoApi;
 
 namespace Zalbero.Tests;
 
 public class ChatServiceTests
 {
-    private static ChatService NewChatService(string apiUrl) => new(new HttpClient { BaseAddress = new Uri(apiUrl) });
-
     [Fact]
     public async Task Edits_deletes_joins_and_leaves_reach_the_other_connections()
     {
         await using var api = await TestHosts.StartChatApiAsync();
-        await using var alice = NewChatService(api.BaseUrl());
-        await using var bob = NewChatService(api.BaseUrl());
+        await using var alice = TestHosts.NewChatService(api.BaseUrl());
+        await using var bob = TestHosts.NewChatService(api.BaseUrl());
         alice.SetCurrentChannel("room");
         await alice.ConnectAsync();
         var joined = new TaskCompletionSource<string>();
@@ -46,8 +43,8 @@ public class ChatServiceTests
     public async Task After_a_disconnect_no_more_events_arrive()
     {
         await using var api = await TestHosts.StartChatApiAsync();
-        await using var alice = NewChatService(api.BaseUrl());
-        await using var bob = NewChatService(api.BaseUrl());
+        await using var alice = TestHosts.NewChatService(api.BaseUrl());
+        await using var bob = TestHosts.NewChatService(api.BaseUrl());
         alice.SetCurrentChannel("room");
         await alice.ConnectAsync();
         var received = new List<string>();
@@ -64,7 +61,7 @@ public class ChatServiceTests
     public async Task A_refused_connection_is_retried_until_the_server_answers()
     {
         var url = TestHosts.DeadUrl();
-        await using var chat = NewChatService(url);
+        await using var chat = TestHosts.NewChatService(url);
         var established = new TaskCompletionSource<string>();
         chat.OnConnectionEstablished += id => established.TrySetResult(id);
 
@@ -81,7 +78,7 @@ public class ChatServiceTests
     [Fact]
     public async Task Missing_ids_and_content_are_refused_before_any_request()
     {
-        await using var chat = NewChatService(TestHosts.DeadUrl());
+        await using var chat = TestHosts.NewChatService(TestHosts.DeadUrl());
 
         Assert.Throws<ArgumentException>(() => chat.SetCurrentChannel(null));
         Assert.Throws<ArgumentException>(() => chat.SetUsername(""));
@@ -101,7 +98,7 @@ public class ChatServiceTests
     public async Task A_failed_status_throws()
     {
         await using var api = await TestHosts.StartChatApiAsync();
-        await using var chat = NewChatService(api.BaseUrl());
+        await using var chat = TestHosts.NewChatService(api.BaseUrl());
 
         await Assert.ThrowsAsync<HttpRequestException>(() => chat.EditMessageAsync("unknown", "text"));
         await Assert.ThrowsAsync<HttpRequestException>(() => chat.DeleteMessageAsync("unknown"));
@@ -124,7 +121,7 @@ public class ChatServiceTests
             await Task.Delay(Timeout.Infinite, context.RequestAborted);
         });
         await server.StartAsync();
-        await using var chat = NewChatService(server.Urls.First());
+        await using var chat = TestHosts.NewChatService(server.Urls.First());
         var received = new List<string>();
         var kept = new TaskCompletionSource();
         chat.OnMessageReceived += m => { received.Add(m.Id); kept.TrySetResult(); };

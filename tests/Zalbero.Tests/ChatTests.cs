@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Components.Web;
 using Zalbero.Shared.Models;
 using Zalbero.UI.Pages;
-using Zalbero.UI.Services;
 
 namespace Zalbero.Tests;
 
@@ -11,15 +10,11 @@ namespace Zalbero.Tests;
 /// </summary>
 public class ChatTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
-    private static ChatService NewChatService(string apiUrl) => new(new HttpClient { BaseAddress = new Uri(apiUrl) });
-
     [Fact]
     public async Task Joining_replaces_the_cached_messages_with_the_servers_history_and_joins_the_channel()
     {
         await using var api = await TestHosts.StartChatApiAsync();
-        await using var bob = NewChatService(api.BaseUrl());
+        await using var bob = TestHosts.NewChatService(api.BaseUrl());
         bob.SetCurrentChannel("1");
         await bob.ConnectAsync();
         var joined = new TaskCompletionSource<string>();
@@ -31,25 +26,25 @@ public class ChatTests
         var cut = ctx.Render<Home>();
 
         await joined.Task.Within();
-        cut.WaitForAssertion(() => Assert.Equal(["from the server"], cut.FindAll(".message-text").Select(m => m.TextContent)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(["from the server"], cut.FindAll(".message-text").Select(m => m.TextContent)), TestHosts.Wait);
         Assert.Equal("general", cut.Find(".channel-item.active span").TextContent);
         // The server's copy becomes the channel's cache, just after it is shown.
         Assert.True(SpinWait.SpinUntil(() => ctx.JSInterop.Invocations["localStorage.setItem"].Any(
-            i => (string?)i.Arguments[0] == "zalbero.messages.1" && ((string?)i.Arguments[1])!.Contains("from the server")), Wait));
+            i => (string?)i.Arguments[0] == "zalbero.messages.1" && ((string?)i.Arguments[1])!.Contains("from the server")), TestHosts.Wait));
     }
 
     [Fact]
     public async Task A_cache_with_the_servers_count_and_last_id_is_kept()
     {
         await using var api = await TestHosts.StartChatApiAsync();
-        await using var bob = NewChatService(api.BaseUrl());
+        await using var bob = TestHosts.NewChatService(api.BaseUrl());
         await bob.SendMessageAsync("1", "from the server", "same");
         await using var ctx = TestHosts.NewContext(api.BaseUrl(), storedUsername: "alice");
         SetCache(ctx, new ChatMessage { Id = "same", ChannelId = "1", Content = "cached" });
 
         var cut = ctx.Render<Home>();
 
-        cut.WaitForElement(".message-input", Wait);
+        cut.WaitForElement(".message-input", TestHosts.Wait);
         // Gives the server fetch, which renders only when it replaces the list, time to finish.
         await Task.Delay(500);
         Assert.Equal(["cached"], cut.FindAll(".message-text").Select(m => m.TextContent));
@@ -62,7 +57,7 @@ public class ChatTests
     public async Task A_sent_message_is_confirmed_by_its_echo_and_users_see_each_others_messages_live()
     {
         await using var api = await TestHosts.StartChatApiAsync();
-        await using var bob = NewChatService(api.BaseUrl());
+        await using var bob = TestHosts.NewChatService(api.BaseUrl());
         bob.SetUsername("bob");
         bob.SetCurrentChannel("1");
         await bob.ConnectAsync();
@@ -71,15 +66,15 @@ public class ChatTests
         await using var ctx = TestHosts.NewContext(api.BaseUrl(), storedUsername: "alice");
         var cut = ctx.Render<Home>();
         // With nothing cached or stored, the main view appears once the channel is joined.
-        cut.WaitForElement(".message-input", Wait);
+        cut.WaitForElement(".message-input", TestHosts.Wait);
 
         cut.Find(".message-input").Input("hello");
         await cut.Find(".message-input").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
 
         Assert.Equal("hello", (await received.Task.Within()).Content);
-        cut.WaitForAssertion(() => Assert.NotNull(cut.Find(".message .bi-check2-all")), Wait);
+        cut.WaitForAssertion(() => Assert.NotNull(cut.Find(".message .bi-check2-all")), TestHosts.Wait);
         await bob.SendMessageAsync("1", "hi alice");
-        cut.WaitForAssertion(() => Assert.Equal(["hello", "hi alice"], cut.FindAll(".message-text").Select(m => m.TextContent)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(["hello", "hi alice"], cut.FindAll(".message-text").Select(m => m.TextContent)), TestHosts.Wait);
     }
 
     [Fact]
@@ -93,7 +88,7 @@ public class ChatTests
         cut.Find(".message-input").Input("lost");
         await cut.Find(".send-button").ClickAsync(new());
 
-        cut.WaitForAssertion(() => Assert.Contains("Error: ", cut.Markup), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Error: ", cut.Markup), TestHosts.Wait);
         Assert.Empty(cut.FindAll(".message"));
     }
 
@@ -103,7 +98,7 @@ public class ChatTests
         await using var api = await TestHosts.StartChatApiAsync();
         await using var ctx = TestHosts.NewContext(api.BaseUrl(), storedUsername: "alice");
         var cut = ctx.Render<Home>();
-        cut.WaitForElement(".message-input", Wait);
+        cut.WaitForElement(".message-input", TestHosts.Wait);
 
         cut.Find(".message-input").Input("   ");
         await cut.Find(".send-button").ClickAsync(new());
@@ -116,16 +111,16 @@ public class ChatTests
     public async Task Switching_channel_shows_only_that_channels_messages()
     {
         await using var api = await TestHosts.StartChatApiAsync();
-        await using var bob = NewChatService(api.BaseUrl());
+        await using var bob = TestHosts.NewChatService(api.BaseUrl());
         await bob.SendMessageAsync("1", "in general");
         await bob.SendMessageAsync("2", "in random");
         await using var ctx = TestHosts.NewContext(api.BaseUrl(), storedUsername: "alice");
         var cut = ctx.Render<Home>();
-        cut.WaitForAssertion(() => Assert.Equal(["in general"], cut.FindAll(".message-text").Select(m => m.TextContent)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(["in general"], cut.FindAll(".message-text").Select(m => m.TextContent)), TestHosts.Wait);
 
         await cut.FindAll(".channel-item").Single(c => c.TextContent.Contains("random")).ClickAsync(new());
 
-        cut.WaitForAssertion(() => Assert.Equal(["in random"], cut.FindAll(".message-text").Select(m => m.TextContent)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(["in random"], cut.FindAll(".message-text").Select(m => m.TextContent)), TestHosts.Wait);
         await bob.SendMessageAsync("1", "later in general");
         await Task.Delay(300);
         Assert.Equal(["in random"], cut.FindAll(".message-text").Select(m => m.TextContent));
@@ -137,7 +132,7 @@ public class ChatTests
         await using var api = await TestHosts.StartChatApiAsync();
         await using var ctx = TestHosts.NewContext(api.BaseUrl(), storedUsername: "alice");
         var cut = ctx.Render<Home>();
-        cut.WaitForElement(".bi-plus-lg", Wait);
+        cut.WaitForElement(".bi-plus-lg", TestHosts.Wait);
 
         await cut.Find(".bi-plus-lg").ClickAsync(new());
         await cut.Find(".create-channel-inline .btn-primary").ClickAsync(new());
@@ -146,7 +141,7 @@ public class ChatTests
         await cut.Find(".create-channel-inline .btn-primary").ClickAsync(new());
 
         cut.WaitForAssertion(() => Assert.Equal(["general", "random", "Gaming", "Lounge", "Party"],
-            cut.FindAll(".channel-item span").Select(s => s.TextContent)), Wait);
+            cut.FindAll(".channel-item span").Select(s => s.TextContent)), TestHosts.Wait);
         Assert.Empty(cut.FindAll(".create-channel-inline"));
     }
 
@@ -156,11 +151,11 @@ public class ChatTests
         await using var api = await TestHosts.StartChatApiAsync();
         await using var ctx = TestHosts.NewContext(api.BaseUrl(), storedUsername: "alice");
         var cut = ctx.Render<Home>();
-        cut.WaitForElement(".channel-delete-icon", Wait);
+        cut.WaitForElement(".channel-delete-icon", TestHosts.Wait);
 
         await cut.Find(".channel-item.active .channel-delete-icon").ClickAsync(new());
 
-        cut.WaitForAssertion(() => Assert.Equal("Select a channel to start chatting", cut.Find(".chat-main h2").TextContent), Wait);
+        cut.WaitForAssertion(() => Assert.Equal("Select a channel to start chatting", cut.Find(".chat-main h2").TextContent), TestHosts.Wait);
         Assert.DoesNotContain("general", cut.FindAll(".channel-item span").Select(s => s.TextContent));
     }
 }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using Zalbero.UI.Services;
 using ZalberoApi;
 
 // The tests share the console (the pages log to it) and start servers, so they run one at a time.
@@ -10,6 +11,11 @@ namespace Zalbero.Tests;
 
 internal static class TestHosts
 {
+    /// <summary>
+    /// How long a test waits for what the chat API or a background task sends back.
+    /// </summary>
+    public static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
     /// <summary>
     /// A fresh chat API replacement on a loopback port, so no test sees another's messages.
     /// </summary>
@@ -50,6 +56,8 @@ internal static class TestHosts
         Program.AddChatClient(ctx.Services, apiUrl);
         return ctx;
     }
+
+    public static ChatService NewChatService(string apiUrl) => new(new HttpClient { BaseAddress = new Uri(apiUrl) });
 
     public static async Task<T> Within<T>(this Task<T> task, int seconds = 5) =>
         await task.WaitAsync(TimeSpan.FromSeconds(seconds));

@@ -1,6 +1,7 @@
 // Stand-in for the chat API server, which is not part of this repository: a small working
 // replacement written from the client's calls (ChatService, ServerService, CallService). It keeps
-// channels, messages and the open event streams in memory, so everything is gone when it stops.
+// each channel's messages and the open event streams in memory, so everything is gone when it
+// stops.
 using System.Text;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;

@@ -1,7 +1,9 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 using Zalbero.Shared.Models;
 using Zalbero.UI.Pages;
+using Zalbero.UI.Services;
 
 namespace Zalbero.Tests;
 
@@ -48,6 +50,20 @@ public class ChatTests
         // Gives the server fetch, which renders only when it replaces the list, time to finish.
         await Task.Delay(500);
         Assert.Equal(["cached"], cut.FindAll(".message-text").Select(m => m.TextContent));
+    }
+
+    [Fact]
+    public async Task Saving_into_a_browser_that_has_gone_is_skipped()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.SetupVoid("localStorage.setItem", i => (string?)i.Arguments[0] == "zalbero.messages.1").SetCanceled();
+        ctx.JSInterop.SetupVoid("localStorage.setItem", i => (string?)i.Arguments[0] == "zalbero.messages.2")
+            .SetException(new JSDisconnectedException("The circuit has gone."));
+        var storage = new LocalChatStorage(ctx.JSInterop.JSRuntime);
+
+        // Home saves from an async void handler, so a throw here would end the process.
+        await storage.SaveMessagesAsync("1", []);
+        await storage.SaveMessagesAsync("2", []);
     }
 
     private static void SetCache(BunitContext ctx, params ChatMessage[] messages) =>

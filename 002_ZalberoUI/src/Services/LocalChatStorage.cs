@@ -48,6 +48,15 @@ public class LocalChatStorage : ILocalChatStorage
 
     public async Task SaveMessagesAsync(string channelId, List<ChatMessage> messages)
     {
-        await _jsRuntime.InvokeVoidAsync("localStorage.setItem", MessagesKeyPrefix + channelId, JsonSerializer.Serialize(messages));
+        try
+        {
+            await _jsRuntime.InvokeVoidAsync("localStorage.setItem", MessagesKeyPrefix + channelId, JsonSerializer.Serialize(messages));
+        }
+        // Chat events still reach a closed tab's circuit while the server keeps it, and Home saves
+        // from an async void handler, where a throw ends the process. With the browser gone there
+        // is nowhere to save to.
+        catch (Exception ex) when (ex is JSDisconnectedException or OperationCanceledException)
+        {
+        }
     }
 }

@@ -27,6 +27,8 @@ public class PageTests : BunitContext
             foreach (var page in new[] { typeof(Downloads.Windows), typeof(Downloads.Linux), typeof(Downloads.Android) })
             {
                 var cut = Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+                // A store link's href="#" is the root address, so its click must not be followed.
+                Assert.All(cut.FindAll("a[href='#']"), a => Assert.True(a.HasAttribute("blazor:onclick:preventdefault")));
                 foreach (var control in cut.FindAll(".download-option button, .download-option a"))
                     control.Click();
             }

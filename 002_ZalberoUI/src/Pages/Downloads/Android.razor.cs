@@ -49,59 +49,62 @@ public class Android : ComponentBase
         builder.OpenElement(11, "a");
         builder.AddAttribute(12, "href", "#");
         builder.AddAttribute(13, "class", "btn-download store-btn");
+        builder.AddEventPreventDefaultAttribute(14, "onclick", true);
         // EventCallback.Factory.Create with this as receiver makes Blazor re-render the component
         // after the handler runs. The handler takes no arguments, so the MouseEventArgs is
         // dropped.
-        builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenPlayStore));
-        builder.AddMarkupContent(15, "<i class=\"bi bi-play-fill\"></i> Get it on Google Play\n                ");
+        builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenPlayStore));
+        builder.AddMarkupContent(16, "<i class=\"bi bi-play-fill\"></i> Get it on Google Play\n                ");
         builder.CloseElement();
-        builder.AddMarkupContent(16, "\n                <p class=\"version-info\">Auto-updates enabled</p>");
+        builder.AddMarkupContent(17, "\n                <p class=\"version-info\">Auto-updates enabled</p>");
         builder.CloseElement();
-        builder.AddMarkupContent(17, "\n\n            ");
+        builder.AddMarkupContent(18, "\n\n            ");
 
-        builder.OpenElement(18, "div");
-        builder.AddAttribute(19, "class", "download-option");
-        builder.AddMarkupContent(20,
+        builder.OpenElement(19, "div");
+        builder.AddAttribute(20, "class", "download-option");
+        builder.AddMarkupContent(21,
             "<h3><i class=\"bi bi-file-earmark-zip\"></i> Direct APK</h3>\n                " +
             "<p>Download and install the APK directly</p>\n                ");
-        builder.OpenElement(21, "button");
-        builder.AddAttribute(22, "class", "btn-download");
-        builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DownloadApk));
-        builder.AddMarkupContent(24, "<i class=\"bi bi-download\"></i> Download APK\n                ");
+        builder.OpenElement(22, "button");
+        builder.AddAttribute(23, "class", "btn-download");
+        builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DownloadApk));
+        builder.AddMarkupContent(25, "<i class=\"bi bi-download\"></i> Download APK\n                ");
         builder.CloseElement();
         // The version, architecture and size shown here are fixed text. They are not read from any
         // build or release data, so they must be edited by hand.
-        builder.AddMarkupContent(25, "\n                <p class=\"version-info\">Version 1.0.0 | ARM64 | ~35 MB</p>");
+        builder.AddMarkupContent(26, "\n                <p class=\"version-info\">Version 1.0.0 | ARM64 | ~35 MB</p>");
         builder.CloseElement();
-        builder.AddMarkupContent(26, "\n\n            ");
+        builder.AddMarkupContent(27, "\n\n            ");
 
-        builder.OpenElement(27, "div");
-        builder.AddAttribute(28, "class", "download-option");
-        builder.AddMarkupContent(29,
+        builder.OpenElement(28, "div");
+        builder.AddAttribute(29, "class", "download-option");
+        builder.AddMarkupContent(30,
             "<h3><i class=\"bi bi-shop\"></i> Amazon Appstore</h3>\n                " +
             "<p>Available on Amazon Appstore</p>\n                ");
-        builder.OpenElement(30, "a");
-        builder.AddAttribute(31, "href", "#");
-        builder.AddAttribute(32, "class", "btn-download store-btn");
-        builder.AddAttribute(33, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenAmazonStore));
-        builder.AddMarkupContent(34, "<i class=\"bi bi-shop\"></i> Get it on Amazon\n                ");
+        builder.OpenElement(31, "a");
+        builder.AddAttribute(32, "href", "#");
+        builder.AddAttribute(33, "class", "btn-download store-btn");
+        builder.AddEventPreventDefaultAttribute(34, "onclick", true);
+        builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenAmazonStore));
+        builder.AddMarkupContent(36, "<i class=\"bi bi-shop\"></i> Get it on Amazon\n                ");
         builder.CloseElement();
-        builder.AddMarkupContent(35, "\n                <p class=\"version-info\">For Fire tablets and Android devices</p>");
+        builder.AddMarkupContent(37, "\n                <p class=\"version-info\">For Fire tablets and Android devices</p>");
         builder.CloseElement();
-        builder.AddMarkupContent(36, "\n\n            ");
+        builder.AddMarkupContent(38, "\n\n            ");
 
-        builder.OpenElement(37, "div");
-        builder.AddAttribute(38, "class", "download-option");
-        builder.AddMarkupContent(39,
+        builder.OpenElement(39, "div");
+        builder.AddAttribute(40, "class", "download-option");
+        builder.AddMarkupContent(41,
             "<h3><i class=\"bi bi-github\"></i> GitHub Releases</h3>\n                " +
             "<p>Download from GitHub Releases</p>\n                ");
-        builder.OpenElement(40, "a");
-        builder.AddAttribute(41, "href", "#");
-        builder.AddAttribute(42, "class", "btn-download");
-        builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenGitHub));
-        builder.AddMarkupContent(44, "<i class=\"bi bi-github\"></i> View on GitHub\n                ");
+        builder.OpenElement(42, "a");
+        builder.AddAttribute(43, "href", "#");
+        builder.AddAttribute(44, "class", "btn-download");
+        builder.AddEventPreventDefaultAttribute(45, "onclick", true);
+        builder.AddAttribute(46, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenGitHub));
+        builder.AddMarkupContent(47, "<i class=\"bi bi-github\"></i> View on GitHub\n                ");
         builder.CloseElement();
-        builder.AddMarkupContent(45, "\n                <p class=\"version-info\">Latest releases and beta versions</p>");
+        builder.AddMarkupContent(48, "\n                <p class=\"version-info\">Latest releases and beta versions</p>");
         builder.CloseElement();
 
         // Closes download-options. The instruction, requirement and feature sections that follow
@@ -110,7 +113,7 @@ public class Android : ComponentBase
 
         // The Google Play steps in this string refer to the button label "Get it on Google Play"
         // above, so renaming that button needs this text to change too.
-        builder.AddMarkupContent(46,
+        builder.AddMarkupContent(49,
             "\n\n        " +
             "<div class=\"installation-instructions\"><h2>Installation Instructions</h2>\n            \n" +
             "            <div class=\"instruction-card\"><h4><i class=\"bi bi-check-circle\"></i> Installing from Google Play</h4>\n" +

@@ -68,28 +68,29 @@ public class Windows : ComponentBase
         builder.OpenElement(29, "a");
         builder.AddAttribute(30, "href", "#");
         builder.AddAttribute(31, "class", "btn-download store-btn");
-        builder.AddAttribute(32, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenStore));
-        builder.AddMarkupContent(33, "<i class=\"bi bi-shop-window\"></i> Get from Store\n                ");
+        builder.AddEventPreventDefaultAttribute(32, "onclick", true);
+        builder.AddAttribute(33, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenStore));
+        builder.AddMarkupContent(34, "<i class=\"bi bi-shop-window\"></i> Get from Store\n                ");
         builder.CloseElement();
-        builder.AddMarkupContent(34, "\n                <p class=\"version-info\">Auto-updates enabled</p>");
+        builder.AddMarkupContent(35, "\n                <p class=\"version-info\">Auto-updates enabled</p>");
         builder.CloseElement();
-        builder.AddMarkupContent(35, "\n\n            ");
+        builder.AddMarkupContent(36, "\n\n            ");
 
-        builder.OpenElement(36, "div");
-        builder.AddAttribute(37, "class", "download-option");
-        builder.AddMarkupContent(38,
+        builder.OpenElement(37, "div");
+        builder.AddAttribute(38, "class", "download-option");
+        builder.AddMarkupContent(39,
             "<h3><i class=\"bi bi-box\"></i> Winget</h3>\n                " +
             "<p>Install via Windows Package Manager</p>\n                ");
         // The winget id appears twice, here and in the instructions markup below, so both copies
         // must change together.
-        builder.OpenElement(39, "div");
-        builder.AddAttribute(40, "class", "install-command");
-        builder.AddMarkupContent(41, "<code>winget install Zalbero.Zalbero</code>\n                    ");
-        builder.OpenElement(42, "button");
-        builder.AddAttribute(43, "class", "btn-copy");
-        builder.AddAttribute(44, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CopyWingetCommand));
-        builder.AddAttribute(45, "title", "Copy command");
-        builder.AddMarkupContent(46, "<i class=\"bi bi-clipboard\"></i>");
+        builder.OpenElement(40, "div");
+        builder.AddAttribute(41, "class", "install-command");
+        builder.AddMarkupContent(42, "<code>winget install Zalbero.Zalbero</code>\n                    ");
+        builder.OpenElement(43, "button");
+        builder.AddAttribute(44, "class", "btn-copy");
+        builder.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CopyWingetCommand));
+        builder.AddAttribute(46, "title", "Copy command");
+        builder.AddMarkupContent(47, "<i class=\"bi bi-clipboard\"></i>");
         builder.CloseElement();
         // This pair closes install-command, then the Winget card. The next lone CloseElement
         // closes download-options.
@@ -100,7 +101,7 @@ public class Windows : ComponentBase
 
         // The file names ZalberoSetup.exe, ZalberoPortable.zip and Zalbero.exe are fixed text.
         // Nothing ties them to what the download buttons deliver.
-        builder.AddMarkupContent(47,
+        builder.AddMarkupContent(48,
             "\n\n        " +
             "<div class=\"installation-instructions\"><h2>Installation Instructions</h2>\n            \n" +
             "            <div class=\"instruction-card\"><h4><i class=\"bi bi-check-circle\"></i> Using the Installer</h4>\n" +

@@ -29,7 +29,7 @@ public class CallTests
     {
         var cut = ctx.Render<Home>();
         cut.WaitForElement(".channel-item", TestHosts.Wait);
-        await cut.FindAll(".channel-item").Single(c => c.TextContent.Contains("Gaming")).ClickAsync(new());
+        await cut.ClickChannelAsync("Gaming");
         return (cut, (CallService)ctx.Services.GetRequiredService<ICallService>());
     }
 
@@ -102,7 +102,7 @@ public class CallTests
         AnswerConnect(ctx, Connected("me"));
         var (cut, calls) = await JoinGamingAsync(ctx);
 
-        await cut.Find(".channel-item.active .channel-delete-icon").ClickAsync(new());
+        await cut.InvokeAsync(() => cut.Find(".channel-item.active .channel-delete-icon").ClickAsync(new()));
 
         Assert.Empty(cut.FindAll(".call-panel"));
         Assert.Single(ctx.JSInterop.Invocations["livekit.disconnect"]);
@@ -117,7 +117,7 @@ public class CallTests
         cut.Find("#username-input").Input("alice");
         await cut.Find("#join-button").ClickAsync(new());
 
-        await cut.FindAll(".channel-item").Single(c => c.TextContent.Contains("Gaming")).ClickAsync(new());
+        await cut.ClickChannelAsync("Gaming");
 
         Assert.Empty(cut.FindAll(".call-panel"));
         Assert.Empty(ctx.JSInterop.Invocations["livekit.connect"]);

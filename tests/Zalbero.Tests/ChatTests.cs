@@ -134,7 +134,7 @@ public class ChatTests
         var cut = ctx.Render<Home>();
         cut.WaitForAssertion(() => Assert.Equal(["in general"], cut.FindAll(".message-text").Select(m => m.TextContent)), TestHosts.Wait);
 
-        await cut.FindAll(".channel-item").Single(c => c.TextContent.Contains("random")).ClickAsync(new());
+        await cut.ClickChannelAsync("random");
 
         cut.WaitForAssertion(() => Assert.Equal(["in random"], cut.FindAll(".message-text").Select(m => m.TextContent)), TestHosts.Wait);
         await bob.SendMessageAsync("1", "later in general");
@@ -169,7 +169,7 @@ public class ChatTests
         var cut = ctx.Render<Home>();
         cut.WaitForElement(".channel-delete-icon", TestHosts.Wait);
 
-        await cut.Find(".channel-item.active .channel-delete-icon").ClickAsync(new());
+        await cut.InvokeAsync(() => cut.Find(".channel-item.active .channel-delete-icon").ClickAsync(new()));
 
         cut.WaitForAssertion(() => Assert.Equal("Select a channel to start chatting", cut.Find(".chat-main h2").TextContent), TestHosts.Wait);
         Assert.DoesNotContain("general", cut.FindAll(".channel-item span").Select(s => s.TextContent));

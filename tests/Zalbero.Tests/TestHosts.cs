@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using Zalbero.UI.Pages;
 using Zalbero.UI.Services;
 using ZalberoApi;
 
@@ -58,6 +59,14 @@ internal static class TestHosts
     }
 
     public static ChatService NewChatService(string apiUrl) => new(new HttpClient { BaseAddress = new Uri(apiUrl) });
+
+    /// <summary>
+    /// Clicks the sidebar row of the named channel. Finding and clicking run together on the
+    /// renderer's dispatcher: a background load may render in between, and each render gives the
+    /// rows' handlers new ids.
+    /// </summary>
+    public static Task ClickChannelAsync(this IRenderedComponent<Home> cut, string channel) =>
+        cut.InvokeAsync(() => cut.FindAll(".channel-item").Single(c => c.TextContent.Contains(channel)).ClickAsync(new()));
 
     public static async Task<T> Within<T>(this Task<T> task, int seconds = 5) =>
         await task.WaitAsync(TimeSpan.FromSeconds(seconds));

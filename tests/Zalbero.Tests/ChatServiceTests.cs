@@ -1,7 +1,9 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Testing;
 using Zalbero.Shared.Models;
+using Zalbero.UI.Services;
 using ZalberoApi;
 
 namespace Zalbero.Tests;
@@ -40,13 +42,19 @@ public class ChatServiceTests
     }
 
     [Fact]
-    public async Task After_a_disconnect_no_more_events_arrive()
+    public async Task A_disconnect_leaves_the_channel_and_no_more_events_arrive()
     {
         await using var api = await TestHosts.StartChatApiAsync();
         await using var alice = TestHosts.NewChatService(api.BaseUrl());
         await using var bob = TestHosts.NewChatService(api.BaseUrl());
+        var aliceId = new TaskCompletionSource<string>();
+        alice.OnConnectionEstablished += id => aliceId.TrySetResult(id);
         alice.SetCurrentChannel("room");
         await alice.ConnectAsync();
+        bob.SetCurrentChannel("room");
+        await bob.ConnectAsync();
+        var left = new TaskCompletionSource<string>();
+        bob.OnUserLeft += id => left.TrySetResult(id);
         var received = new List<string>();
         alice.OnMessageReceived += m => received.Add(m.Content);
 
@@ -54,7 +62,69 @@ public class ChatServiceTests
         await bob.SendMessageAsync("room", "unheard");
         await Task.Delay(300);
 
+        Assert.Equal(await aliceId.Task.Within(), await left.Task.Within());
         Assert.Empty(received);
+    }
+
+    [Fact]
+    public async Task A_stream_lost_before_or_after_connecting_is_reconnected_once()
+    {
+        // The first stream fails before "Connected", the second is closed by the server after it,
+        // the third stays.
+        await using var server = await StartStreamServerAsync(async (n, context) =>
+        {
+            await context.Response.Body.FlushAsync();
+            if (n == 1)
+            {
+                // Gives the client time to take the headers, so the failure reaches its reader.
+                await Task.Delay(300);
+                context.Abort();
+                return;
+            }
+            await context.Response.WriteAsync($"event: Connected\ndata: {{\"ConnectionId\":\"c{n}\"}}\n\n");
+            if (n == 2)
+                return;
+            await context.Response.WriteAsync("event: ReceiveMessage\ndata: {\"Id\":\"m\"}\n\n");
+            await context.Response.Body.FlushAsync();
+            await Task.Delay(Timeout.Infinite, context.RequestAborted);
+        });
+        var log = new FakeLogger<ChatService>();
+        await using var chat = new ChatService(new HttpClient { BaseAddress = new Uri(server.Urls.First()) }, log);
+        var received = new List<string>();
+        var arrived = new TaskCompletionSource();
+        chat.OnMessageReceived += m => { received.Add(m.Id); arrived.TrySetResult(); };
+
+        await chat.ConnectAsync();
+        await arrived.Task.WaitAsync(TimeSpan.FromSeconds(15));
+
+        Assert.Equal(["m"], received);
+        Assert.Equal(2, log.Collector.GetSnapshot().Count(r => r.Message.StartsWith("Attempting to reconnect")));
+    }
+
+    [Fact]
+    public async Task A_reconnect_after_a_late_connected_event_stops_the_old_stream()
+    {
+        var publish = new TaskCompletionSource();
+        // The first stream never confirms within the 10 s wait; the second does at once.
+        await using var server = await StartStreamServerAsync(async (n, context) =>
+        {
+            if (n > 1)
+                await context.Response.WriteAsync("event: Connected\ndata: {\"ConnectionId\":\"c\"}\n\n");
+            await context.Response.Body.FlushAsync();
+            await publish.Task;
+            await context.Response.WriteAsync("event: ReceiveMessage\ndata: {\"Id\":\"m\"}\n\n");
+            await context.Response.Body.FlushAsync();
+            await Task.Delay(Timeout.Infinite, context.RequestAborted);
+        });
+        await using var chat = TestHosts.NewChatService(server.Urls.First());
+        var received = new List<string>();
+        chat.OnMessageReceived += m => received.Add(m.Id);
+
+        await chat.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(20));
+        publish.SetResult();
+        await Task.Delay(500);
+
+        Assert.Equal(["m"], received);
     }
 
     [Fact]
@@ -107,11 +177,7 @@ public class ChatServiceTests
     [Fact]
     public async Task An_event_line_not_followed_by_a_data_line_is_dropped()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.Logging.ClearProviders();
-        await using var server = builder.Build();
-        server.Urls.Add("http://127.0.0.1:0");
-        server.MapGet("/api/Sse/stream", async (HttpContext context) =>
+        await using var server = await StartStreamServerAsync(async (_, context) =>
         {
             await context.Response.WriteAsync(
                 "event: Connected\ndata: {\"ConnectionId\":\"c1\"}\n\n" +
@@ -120,7 +186,6 @@ public class ChatServiceTests
             await context.Response.Body.FlushAsync();
             await Task.Delay(Timeout.Infinite, context.RequestAborted);
         });
-        await server.StartAsync();
         await using var chat = TestHosts.NewChatService(server.Urls.First());
         var received = new List<string>();
         var kept = new TaskCompletionSource();
@@ -130,5 +195,20 @@ public class ChatServiceTests
 
         await kept.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(["kept"], received);
+    }
+
+    /// <summary>
+    /// An event stream written by hand; serve gets each connection's number, from 1.
+    /// </summary>
+    private static async Task<WebApplication> StartStreamServerAsync(Func<int, HttpContext, Task> serve)
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.Logging.ClearProviders();
+        var server = builder.Build();
+        server.Urls.Add("http://127.0.0.1:0");
+        var connections = 0;
+        server.MapGet("/api/Sse/stream", (HttpContext context) => serve(Interlocked.Increment(ref connections), context));
+        await server.StartAsync();
+        return server;
     }
 }

@@ -52,12 +52,16 @@ public class ChatService : IChatService, IAsyncDisposable
         if (_isConnected && !string.IsNullOrEmpty(_connectionId))
             return;
 
+        // A reconnect replaces the previous connection, so its stream reader is stopped and its
+        // client released; otherwise both streams would deliver every event.
+        _cts?.Cancel();
         _cts = new CancellationTokenSource();
         _connectionTcs = new TaskCompletionSource<string>();
 
         // A separate client is used because the event stream stays open for a long time and needs
         // the longer Timeout. The default headers from the shared client are copied so that the
         // stream request carries the same headers.
+        _sseClient?.Dispose();
         _sseClient = new HttpClient
         {
             BaseAddress = _httpClient.BaseAddress,
@@ -160,10 +164,14 @@ public class ChatService : IChatService, IAsyncDisposable
             while (!cancellationToken.IsCancellationRequested)
             {
                 var line = await reader.ReadLineAsync(cancellationToken);
-                // A null line means the server closed the stream. The loop ends without starting a
-                // reconnect.
+                // A null line means the server closed the stream. It is lost as on an error, so a
+                // reconnect starts.
                 if (line == null)
+                {
+                    _isConnected = false;
+                    await HandleReconnectAsync();
                     break;
+                }
                 if (string.IsNullOrEmpty(line))
                     continue;
 
@@ -206,8 +214,10 @@ public class ChatService : IChatService, IAsyncDisposable
         {
             _logger?.LogError(ex, "SSE stream processing error");
             _isConnected = false;
-            _connectionTcs?.TrySetException(ex);
-            await HandleReconnectAsync();
+            // Before "Connected", the ConnectAsync still waiting gets the error and reconnects, so
+            // this reader starts no second reconnect.
+            if (_connectionTcs?.TrySetException(ex) != true)
+                await HandleReconnectAsync();
         }
     }
 
@@ -297,10 +307,6 @@ public class ChatService : IChatService, IAsyncDisposable
 
     public async Task DisconnectAsync()
     {
-        // Cancelling first stops the stream reader and any pending reconnect before the channel is
-        // left.
-        _cts?.Cancel();
-
         if (_currentChannelId != null)
         {
             try
@@ -314,6 +320,10 @@ public class ChatService : IChatService, IAsyncDisposable
                 _logger?.LogWarning(ex, "Error leaving channel during disconnect");
             }
         }
+
+        // Cancelling stops the stream reader and any pending reconnect. It comes after the leave,
+        // which is sent with this token.
+        _cts?.Cancel();
 
         _sseClient?.Dispose();
         _sseClient = null;
@@ -348,8 +358,9 @@ public class ChatService : IChatService, IAsyncDisposable
         if (_isConnected)
         {
             // The stream URL is bound to the channel when the connection is made, so changing
-            // channels requires dropping and reopening the connection.
-            await DisconnectAsync();
+            // channels requires reopening the connection. ConnectAsync drops the old one; a
+            // DisconnectAsync here would leave the channel just joined.
+            _isConnected = false;
             await ConnectAsync();
         }
     }

@@ -65,6 +65,24 @@ public class CallTests
     }
 
     [Fact]
+    public async Task A_voice_channel_shows_its_own_messages_in_place_of_the_text_channels()
+    {
+        await using var api = await TestHosts.StartChatApiAsync();
+        await using var bob = TestHosts.NewChatService(api.BaseUrl());
+        await bob.SendMessageAsync("1", "in general");
+        await bob.SendMessageAsync("3", "in Gaming");
+        await using var ctx = TestHosts.NewContext(api.BaseUrl(), storedUsername: "alice");
+        AnswerConnect(ctx, Connected("me"));
+        var cut = ctx.Render<Home>();
+        cut.WaitForAssertion(() => Assert.Equal(["in general"], cut.FindAll(".message-text").Select(m => m.TextContent)), TestHosts.Wait);
+
+        await cut.ClickChannelAsync("Gaming");
+
+        Assert.Single(cut.FindAll(".call-panel"));
+        cut.WaitForAssertion(() => Assert.Equal(["in Gaming"], cut.FindAll(".message-text").Select(m => m.TextContent)), TestHosts.Wait);
+    }
+
+    [Fact]
     public async Task The_call_controls_follow_the_scripts_answers_and_leaving_closes_the_panel()
     {
         await using var api = await TestHosts.StartChatApiAsync();

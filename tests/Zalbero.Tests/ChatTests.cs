@@ -1,9 +1,11 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Zalbero.Shared.Models;
 using Zalbero.UI.Pages;
 using Zalbero.UI.Services;
+using ZalberoApi;
 
 namespace Zalbero.Tests;
 
@@ -140,6 +142,33 @@ public class ChatTests
         await bob.SendMessageAsync("1", "later in general");
         await Task.Delay(300);
         Assert.Equal(["in random"], cut.FindAll(".message-text").Select(m => m.TextContent));
+    }
+
+    [Fact]
+    public async Task A_history_arriving_after_a_switch_is_neither_shown_nor_cached_under_the_new_channel()
+    {
+        await using var api = ChatApi.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        // general's history is slow, so the switch to random comes before it.
+        api.Use(async (context, next) =>
+        {
+            if (context.Request.Path == "/api/Chat/channel/1")
+                await Task.Delay(1500);
+            await next();
+        });
+        await api.StartAsync();
+        await using var bob = TestHosts.NewChatService(api.BaseUrl());
+        await bob.SendMessageAsync("1", "in general");
+        await bob.SendMessageAsync("2", "in random");
+        await using var ctx = TestHosts.NewContext(api.BaseUrl(), storedUsername: "alice");
+        var cut = ctx.Render<Home>();
+        cut.WaitForElement(".message-input", TestHosts.Wait);
+
+        await cut.ClickChannelAsync("random");
+        await Task.Delay(2000);
+
+        Assert.Equal(["in random"], cut.FindAll(".message-text").Select(m => m.TextContent));
+        Assert.DoesNotContain(ctx.JSInterop.Invocations["localStorage.setItem"],
+            i => (string?)i.Arguments[0] == "zalbero.messages.2" && ((string?)i.Arguments[1])!.Contains("in general"));
     }
 
     [Fact]

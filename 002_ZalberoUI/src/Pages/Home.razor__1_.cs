@@ -773,13 +773,16 @@ public class Home : ComponentBase, IDisposable
             // Load from local storage FIRST - this is INSTANT and shows messages immediately
             if (selectedChannel != null)
             {
+                // The loads below belong to this channel. The user may switch while they run, and
+                // then their messages must neither be shown nor cached under the new channel.
+                var channel = selectedChannel;
                 try
                 {
-                    var localMessages = await LocalStorage.GetMessagesAsync(selectedChannel.Id);
+                    var localMessages = await LocalStorage.GetMessagesAsync(channel.Id);
                     
                     // An empty cache leaves the list as it is. SelectChannel has already cleared
                     // it, so the list stays empty until the server fetch completes.
-                    if (localMessages.Count > 0)
+                    if (localMessages.Count > 0 && selectedChannel?.Id == channel.Id)
                     {
                         Console.WriteLine($"[LOAD] Loaded {localMessages.Count} messages from localStorage");
                         lock (messages)
@@ -798,9 +801,9 @@ public class Home : ComponentBase, IDisposable
                     {
                         try
                         {
-                            Console.WriteLine($"[LOAD] Starting server message fetch for {selectedChannel.Id}...");
-                            var serverMessages = await ChatService.GetMessagesAsync(selectedChannel.Id).ToListAsync();
-                            Console.WriteLine($"[LOAD] Server returned {serverMessages.Count} messages for {selectedChannel.Id}");
+                            Console.WriteLine($"[LOAD] Starting server message fetch for {channel.Id}...");
+                            var serverMessages = await ChatService.GetMessagesAsync(channel.Id).ToListAsync();
+                            Console.WriteLine($"[LOAD] Server returned {serverMessages.Count} messages for {channel.Id}");
                             
                             // Only update if the message count or the last message differs
                             bool needsUpdate = false;
@@ -826,6 +829,10 @@ public class Home : ComponentBase, IDisposable
                                 Console.WriteLine("[LOAD] UI update required, updating messages list...");
                                 lock (messages)
                                 {
+                                    // Checked under the lock that a switch clears the list under,
+                                    // so none slips in between check and replace.
+                                    if (selectedChannel?.Id != channel.Id)
+                                        return;
                                     messages.Clear();
                                     foreach (var serverMsg in serverMessages)
                                     {
@@ -835,7 +842,7 @@ public class Home : ComponentBase, IDisposable
                                 await InvokeAsync(StateHasChanged);
                                 // The server copy becomes the new cache for this channel, so a
                                 // later load starts from it.
-                                await LocalStorage.SaveMessagesAsync(selectedChannel.Id, serverMessages);
+                                await LocalStorage.SaveMessagesAsync(channel.Id, serverMessages);
                                 Console.WriteLine("[LOAD] UI update complete.");
                             }
                             else
@@ -923,8 +930,13 @@ public class Home : ComponentBase, IDisposable
     private async Task JoinVoiceChannel(Channel channel)
     {
         // Joining a voice channel also makes it the selected channel. The chat area then shows it
-        // and messages filter on its Id.
+        // and messages filter on its Id, so the previous channel's messages are cleared here and
+        // this channel's are loaded below, as in SelectChannel.
         selectedChannel = channel;
+        lock (messages)
+        {
+            messages.Clear();
+        }
         isInCall = true;
         try
         {
@@ -941,6 +953,9 @@ public class Home : ComponentBase, IDisposable
             // channel.
             isInCall = false;
         }
+        // Not awaited: with the chat server down, its reconnects would hold the call panel's
+        // update back.
+        _ = ConnectChatServiceInBackground();
     }
 
     private async Task LeaveCall()

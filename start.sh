@@ -5,17 +5,17 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-(cd 002_ZalberoUI && npm install --no-audit --no-fund)
+(cd Zalbero.UI && npm install --no-audit --no-fund)
 # wwwroot/lib is filled by npm and not tracked; the stand-in joins it before the build lists the
 # static files.
-mkdir -p 002_ZalberoUI/wwwroot/lib/livekit-standin
-cp stubs/livekit/livekit-client.umd.js 002_ZalberoUI/wwwroot/lib/livekit-standin/
+mkdir -p Zalbero.UI/wwwroot/lib/livekit-standin
+cp stubs/livekit/livekit-client.umd.js Zalbero.UI/wwwroot/lib/livekit-standin/
 dotnet build stubs/ZalberoApi
-dotnet build 002_ZalberoUI
+dotnet build Zalbero.UI
 
 dotnet run --no-build --project stubs/ZalberoApi -- --urls http://localhost:5100 &
 api=$!
 trap 'kill $api' EXIT
-dotnet run --no-build --project 002_ZalberoUI -- \
+dotnet run --no-build --project Zalbero.UI -- \
     --ChatApiUrl=http://localhost:5100/ \
     --LiveKitClientScript=lib/livekit-standin/livekit-client.umd.js

@@ -1,6 +1,6 @@
 // Stand-in for the LiveKit media server together with its client SDK (livekit-client), which
 // cannot run on these machines. It defines the global LivekitClient with only the members the
-// project's interop script (002_ZalberoUI/wwwroot/js/livekit.js) uses. No media flows: a room is a
+// project's interop script (Zalbero.UI/wwwroot/js/livekit.js) uses. No media flows: a room is a
 // BroadcastChannel named after it, shared by the tabs of one browser, which carries membership and
 // microphone state so that each tab sees the others' join, leave, mute and unmute as the real
 // room's events. Identity and name come from the access token. The start command for this machine

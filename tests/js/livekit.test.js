@@ -1,4 +1,4 @@
-// The interop script (002_ZalberoUI/wwwroot/js/livekit.js) as CallService drives it, each "tab" a
+// The interop script (Zalbero.UI/wwwroot/js/livekit.js) as CallService drives it, each "tab" a
 // page of its own with the LiveKit stand-in as its LivekitClient; the tabs share a room through
 // BroadcastChannel, as the tabs of one browser do.
 const test = require('node:test');
@@ -8,7 +8,7 @@ const path = require('node:path');
 const vm = require('node:vm');
 
 const root = path.join(__dirname, '..', '..');
-const scripts = ['stubs/livekit/livekit-client.umd.js', '002_ZalberoUI/wwwroot/js/livekit.js']
+const scripts = ['stubs/livekit/livekit-client.umd.js', 'Zalbero.UI/wwwroot/js/livekit.js']
     .map(file => fs.readFileSync(path.join(root, file), 'utf8'));
 
 function openTab() {

@@ -530,11 +530,11 @@ public class Home : ComponentBase, IDisposable
             {
                 // Reads a username the page may have set as a global before startup. JS failures
                 // are ignored, and the stored-username check below can still override this value.
-                var js = await JS.InvokeAsync<string>("eval", "window.zalberoUsername || ''");
-                if (!string.IsNullOrEmpty(js))
+                var globalUsername = await JS.InvokeAsync<string>("eval", "window.zalberoUsername || ''");
+                if (!string.IsNullOrEmpty(globalUsername))
                 {
-                    username = js;
-                    usernameInputField = js;
+                    username = globalUsername;
+                    usernameInputField = globalUsername;
                 }
             }
             catch { }
@@ -555,14 +555,14 @@ public class Home : ComponentBase, IDisposable
         // The concrete type is needed for IsMuted, IsVideoEnabled, IsScreenSharing and the toggle
         // methods. Any other ICallService implementation makes this cast throw during
         // initialisation.
-        callService = (Zalbero.UI.Services.CallService)(object)CallService;
+        callService = (Zalbero.UI.Services.CallService)CallService;
         // Both subscriptions are undone in Dispose, so the services stop calling into this
         // component once it is gone.
         callService.OnParticipantsChanged += OnParticipantsChanged;
         ChatService.OnMessageReceived += OnMessageReceived;
         
         // Initialize demo server with channels (username prompt shows first)
-        var server = new Server
+        selectedServer = new Server
         {
             Id = "1",
             Name = "Demo Server",
@@ -574,7 +574,6 @@ public class Home : ComponentBase, IDisposable
                 new Channel { Id = "4", Name = "Lounge", Type = ChannelType.Voice, ServerId = "1" }
             }
         };
-        selectedServer = server;
         
         await base.OnInitializedAsync();
     }

@@ -94,8 +94,7 @@ public class CallService : ICallService, IAsyncDisposable
 
     public async Task ToggleMuteAsync()
     {
-        var isMuted = await _jsRuntime.InvokeAsync<bool>("livekit.toggleMute");
-        IsMuted = isMuted;
+        IsMuted = await _jsRuntime.InvokeAsync<bool>("livekit.toggleMute");
     }
 
     public async Task ToggleDeafenAsync()
@@ -106,14 +105,12 @@ public class CallService : ICallService, IAsyncDisposable
 
     public async Task ToggleVideoAsync()
     {
-        var isEnabled = await _jsRuntime.InvokeAsync<bool>("livekit.toggleVideo");
-        IsVideoEnabled = isEnabled;
+        IsVideoEnabled = await _jsRuntime.InvokeAsync<bool>("livekit.toggleVideo");
     }
 
     public async Task StartScreenShareAsync(StreamType type)
     {
-        var enabled = await _jsRuntime.InvokeAsync<bool>("livekit.startScreenShare");
-        IsScreenSharing = enabled;
+        IsScreenSharing = await _jsRuntime.InvokeAsync<bool>("livekit.startScreenShare");
     }
 
     public async Task StopScreenShareAsync()

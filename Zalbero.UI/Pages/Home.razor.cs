@@ -1105,55 +1105,55 @@ public class Home : ComponentBase, IDisposable
 
     private void CancelCreateChannel()
     {
+        isCreatingChannel = false;
+    }
+
+    private async Task CreateChannel()
+    {
+        if (selectedServer != null && !string.IsNullOrWhiteSpace(newChannelName))
+        {
+            // The name is trimmed before creation. Empty or whitespace names never reach the
+            // service.
+            var channel = await ServerService.CreateChannelAsync(selectedServer.Id, newChannelName.Trim(), newChannelType);
+            // The returned channel is added locally so the sidebar updates without reloading
+            // the server.
+            selectedServer.Channels.Add(channel);
             isCreatingChannel = false;
-        }
-
-        private async Task CreateChannel()
-        {
-            if (selectedServer != null && !string.IsNullOrWhiteSpace(newChannelName))
-            {
-                // The name is trimmed before creation. Empty or whitespace names never reach the
-                // service.
-                var channel = await ServerService.CreateChannelAsync(selectedServer.Id, newChannelName.Trim(), newChannelType);
-                // The returned channel is added locally so the sidebar updates without reloading
-                // the server.
-                selectedServer.Channels.Add(channel);
-                isCreatingChannel = false;
-                await InvokeAsync(StateHasChanged);
-            }
-        }
-
-        private async Task DeleteChannel(Channel channel)
-        {
-            if (selectedServer != null)
-            {
-                // The server-side delete comes first. If it throws, the local list and selection
-                // stay unchanged.
-                await ServerService.DeleteChannelAsync(channel.Id);
-                selectedServer.Channels.Remove(channel);
-                // Deleting the shown channel clears the selection, so the chat area falls back to
-                // its placeholder.
-                if (selectedChannel?.Id == channel.Id)
-                {
-                    // LeaveCall leaves the selected channel's call, so the selection is cleared
-                    // only after it.
-                    if (isInCall)
-                    {
-                        await LeaveCall();
-                    }
-                    selectedChannel = null;
-                }
-                await InvokeAsync(StateHasChanged);
-            }
-        }
-
-        /// <summary>
-        /// Removes the handlers added in OnInitializedAsync, so the long-lived services stop
-        /// holding this component.
-        /// </summary>
-        public void Dispose()
-        {
-            callService.OnParticipantsChanged -= OnParticipantsChanged;
-            ChatService.OnMessageReceived -= OnMessageReceived;
+            await InvokeAsync(StateHasChanged);
         }
     }
+
+    private async Task DeleteChannel(Channel channel)
+    {
+        if (selectedServer != null)
+        {
+            // The server-side delete comes first. If it throws, the local list and selection
+            // stay unchanged.
+            await ServerService.DeleteChannelAsync(channel.Id);
+            selectedServer.Channels.Remove(channel);
+            // Deleting the shown channel clears the selection, so the chat area falls back to
+            // its placeholder.
+            if (selectedChannel?.Id == channel.Id)
+            {
+                // LeaveCall leaves the selected channel's call, so the selection is cleared
+                // only after it.
+                if (isInCall)
+                {
+                    await LeaveCall();
+                }
+                selectedChannel = null;
+            }
+            await InvokeAsync(StateHasChanged);
+        }
+    }
+
+    /// <summary>
+    /// Removes the handlers added in OnInitializedAsync, so the long-lived services stop
+    /// holding this component.
+    /// </summary>
+    public void Dispose()
+    {
+        callService.OnParticipantsChanged -= OnParticipantsChanged;
+        ChatService.OnMessageReceived -= OnMessageReceived;
+    }
+}

@@ -8,7 +8,7 @@ namespace Zalbero.UI.Pages.Downloads;
 public class Android : ComponentBase
 {
     /// <summary>
-    /// The sequence numbers in this method are hard-coded and ascend in source order, from 0 to 46.
+    /// The sequence numbers in this method are hard-coded and ascend in source order, from 0 to 49.
     /// The renderer diffs frames by these numbers, so each call keeps its own number. A new call
     /// needs a new unused number rather than a renumbering of the others.
     /// </summary>

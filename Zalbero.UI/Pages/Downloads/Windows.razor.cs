@@ -8,7 +8,7 @@ namespace Zalbero.UI.Pages.Downloads;
 public class Windows : ComponentBase
 {
     /// <summary>
-    /// Same structure as the other download pages, with sequence numbers 0 to 47. The Winget card
+    /// Same structure as the other download pages, with sequence numbers 0 to 48. The Winget card
     /// adds one more frame than the Linux Flatpak card.
     /// </summary>
     protected override void BuildRenderTree(RenderTreeBuilder builder)
